@@ -1,0 +1,109 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.ServiceProcess;
+using System.Security.Principal;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+
+namespace QuaveLio {
+    public sealed class RejectingMeasurement {
+        public byte[] PublicDer { get; private set; }
+        public int CallbackCount { get; private set; }
+        public bool Reject(object sender, X509Certificate cert, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors errors) {
+            CallbackCount++;
+            // Only the first callback keeps the certificate; a second call clears it, so the count
+            // check in Capture fails instead of returning a later certificate.
+            PublicDer = cert != null && CallbackCount == 1 ? cert.GetRawCertData() : null;
+            // Returning false makes the handshake fail after the certificate has been seen, so no
+            // session data is ever exchanged.
+            return false;
+        }
+        public static byte[] Capture(int port) {
+            if (port < 1 || port > 65535) throw new ArgumentOutOfRangeException("port");
+            var measurement = new RejectingMeasurement();
+            using (var client = new TcpClient(AddressFamily.InterNetwork)) {
+                var pending = client.BeginConnect(IPAddress.Loopback, port, null, null);
+                using (var wait = pending.AsyncWaitHandle) {
+                    if (!wait.WaitOne(3000)) throw new System.TimeoutException("Local connect timeout");
+                    client.EndConnect(pending);
+                }
+                using (var tls = new System.Net.Security.SslStream(client.GetStream(), false, measurement.Reject)) {
+                    var task = tls.AuthenticateAsClientAsync("localhost", new X509CertificateCollection(), System.Security.Authentication.SslProtocols.Tls12, false);
+                    var rejected = false;
+                    // On timeout the socket is closed to abandon the pending handshake; a faulted
+                    // task surfaces as AggregateException, which here is the expected outcome.
+                    try { if (!task.Wait(5000)) { client.Close(); throw new System.TimeoutException("Local handshake timeout"); } }
+                    catch (AggregateException) { rejected = true; }
+                    // Success requires a rejected handshake, exactly one callback with a captured
+                    // certificate and no authenticated stream; anything else means the DER may not
+                    // come from a single rejected validation.
+                    if (!rejected || measurement.CallbackCount != 1 || measurement.PublicDer == null || tls.IsAuthenticated)
+                        throw new System.Security.Authentication.AuthenticationException("Certificate measurement did not reject handshake");
+                    return measurement.PublicDer;
+                }
+            }
+        }
+    }
+}
+internal sealed partial class ServerConsole : Form {
+        async void RunAction(string operation) {
+            if (readOnly) {
+                if (operation=="status" && !preview) RefreshPublicStatus();
+                return;
+            }
+            // The update request is captured before the await so the status result is compared
+            // with the request that was current when this action began.
+            var claimedUpdate = updateRequest;
+            // Actions are ignored while busy, in preview, while a restore awaits reconciliation
+            // (except status), while an update is pending (unless it is a status check on an
+            // unknown update state), and immediate updates outside production mode.
+            if (busy || preview || restoreNeedsReconciliation && operation!="status" || updatePending && !(operation=="status" && lastUpdateState=="unknown") || operation=="update-now" && mode!="production") return;
+            SetBusy(true);
+            feedback.Text = operation=="status" ? "Serverstatus wird geprüft …" :
+                operation=="backup" ? "Sicherung wird erstellt und geprüft …" :
+                operation=="restart" ? "Dienst wird neu gestartet …" : "Freigegebene Updates werden geprüft …";
+            if(operation=="update-now") BeginUpdateRequest();
+            try {
+                IDictionary<string,object> result;
+                IDictionary<string,object> review = null;
+                // A null response leaves result null; the later ContainsKey call then throws and
+                // the catch block shows the unavailable state.
+                result = await Task.Run(() => { var nested = ServerApi.Execute(operation); review = nested==null ? null : nested.Review; return nested==null ? null : nested.Data; });
+                if (review!=null) AcceptReviewState(review);
+                if (operation=="update-now") { HandleUpdateResponse(result); return; }
+                if (result.ContainsKey("error") && operation=="status") { RenderDiagnostic(result); return; }
+                if (result.ContainsKey("error")) { feedback.Text = DiagnosticText(Value(result,"reason")); return; }
+                if (operation=="status") {
+                    Render(result);
+                    ResolveUnknownUpdate(result,claimedUpdate);
+                    feedback.Text = restoreNeedsReconciliation ? "Wiederherstellung: Dienst gestoppt lassen. Zustellungen abgleichen und Freigaben vor Aktivierung erneut bestätigen." :
+                        result.ContainsKey("managementClaim") ? Value(result,"message") :
+                        lastUpdateText ?? "Stand: " + DateTime.Now.ToString("HH:mm:ss") + " · Dienst läuft unabhängig von diesem Fenster.";
+                } else {
+                    feedback.Text = Value(result,"message");
+                    // After any other action the status is reloaded so the cards match the server.
+                    Render(await Task.Run(ServerApi.Status));
+                }
+            }
+            catch {
+                if (operation=="status") {
+                    service.Text="Status nicht verfügbar"; service.ForeColor=Warning; statusCard.BackColor=ColorTranslator.FromHtml("#FFF7E8");
+                    database.Text="Keine vollständige Antwort erhalten · erneut prüfen"; database.ForeColor=Warning;
+                    invoiceProtection.Visible=false; backup.Text="Sicherungsstatus nicht verfügbar"; backup.ForeColor=Warning; backupCard.BackColor=ColorTranslator.FromHtml("#FFF7E8");
+                    version.Text="Server unbekannt";
+                }
+                // A failed update call is marked unknown rather than failed, because the server
+                // may have applied it anyway.
+                if (operation=="update-now") MarkUpdateUnknown();
+                else { tray.Text="PraxisSMS · Verwaltungsaktion nicht abgeschlossen"; feedback.Text="Status konnte nicht vollständig geladen werden. Erneut prüfen; ggf. Support kontaktieren."; }
+            }
+            finally { SetBusy(false); }
+        }
+}
