@@ -121,25 +121,13 @@ internal sealed partial class ServerConsole : Form {
     if (mode != "production" || readOnly || preview || !IsAdministrator() ||
       !ProductionLayout2() || !SamePath(AppDomain.CurrentDomain.BaseDirectory, ProductionManagement()))
       return;
-    ProcessStartInfo start = new ProcessStartInfo {
-      FileName = Path.Combine(ProductionUpdater(), "JALVILIA.Updater.exe"), Arguments = "--version",
-      UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true
-    };
-    using (Process process = Process.Start(start)) {
-      // Both streams are read asynchronously before WaitForExit. A child that fills one pipe
-      // buffer would otherwise block while we wait.
-      Task<string> stdout = process.StandardOutput.ReadToEndAsync();
-      Task<string> stderr = process.StandardError.ReadToEndAsync();
-      process.WaitForExit();
-      Task.WaitAll(stdout, stderr);
-      var result = ParseManagementResult(process.ExitCode, stdout.Result);
-      // offlineRestoreAvailable goes through BoolValue. The other three flags use StrictTrue,
-      // which accepts only a real boolean true.
-      nativeOfflineRestoreAvailable = Value(result, "product") == "jalvilia-native-updater" &&
-        BoolValue(result, "offlineRestoreAvailable");
-      nativeRecoveryVaultAvailable = RecoveryVaultCapability(result); nativeRecoveryMoveAvailable = RecoveryMoveCapability(result);
-      nativePracticeRecoveryAvailable = PracticeRecoveryCapability(result);
-    }
+    var result = Invoke("--version");
+    // offlineRestoreAvailable goes through BoolValue. The other three flags use StrictTrue,
+    // which accepts only a real boolean true.
+    nativeOfflineRestoreAvailable = Value(result, "product") == "jalvilia-native-updater" &&
+      BoolValue(result, "offlineRestoreAvailable");
+    nativeRecoveryVaultAvailable = RecoveryVaultCapability(result); nativeRecoveryMoveAvailable = RecoveryMoveCapability(result);
+    nativePracticeRecoveryAvailable = PracticeRecoveryCapability(result);
   }
   internal static bool ValidRecoveryCode(string code) {
     return code != null && Regex.IsMatch(code, @"\A[a-fA-F0-9]{64}\z");
@@ -517,5 +505,106 @@ internal sealed partial class ServerConsole : Form {
     using (Form modal = CreateMoveAuthorizationDialog()) {
       return modal.ShowDialog(this) == DialogResult.OK;
     }
+  }
+  internal static string Value(IDictionary<string, object> result, string key) {
+    object value;
+    if (result == null || !result.TryGetValue(key, out value) || value == null) return null;
+    return Convert.ToString(value, CultureInfo.InvariantCulture);
+  }
+  internal static bool BoolValue(IDictionary<string, object> result, string key) {
+    object value;
+    // The lenient twin of StrictTrue: a real true or the string "true".
+    return result != null && result.TryGetValue(key, out value) &&
+      (value is bool ? (bool)value : value as string == "true");
+  }
+  internal static long EpochNow() {
+    return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+  }
+  internal static bool ValidRequest(string id) {
+    return id != null && Regex.IsMatch(id, @"\A[0-9a-f]{32}\z");
+  }
+  internal static Dictionary<string, object> ParseManagementResult(int exitCode, string stdout) {
+    Dictionary<string, object> result = null;
+    try { result = new JavaScriptSerializer().DeserializeObject(stdout ?? "") as Dictionary<string, object>; }
+    catch { }
+    // The updater prints one JSON object. A failing exit must carry its own error; anything else
+    // becomes an error with the reason why the answer was not taken.
+    if (result != null && (exitCode == 0 || result.ContainsKey("error"))) return result;
+    return new Dictionary<string, object> {
+      { "error", true }, { "reason", result == null ? "updater-output" : "updater-exit" }
+    };
+  }
+  private static Dictionary<string, object> RunUpdater(string updater, string arguments) {
+    if (!File.Exists(updater))
+      return new Dictionary<string, object> { { "error", true }, { "reason", "updater-missing" } };
+    ProcessStartInfo start = new ProcessStartInfo {
+      FileName = updater, Arguments = arguments,
+      UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true
+    };
+    using (Process process = Process.Start(start)) {
+      // Both streams are read asynchronously before WaitForExit. A child that fills one pipe
+      // buffer would otherwise block while we wait.
+      Task<string> stdout = process.StandardOutput.ReadToEndAsync();
+      Task<string> stderr = process.StandardError.ReadToEndAsync();
+      process.WaitForExit();
+      Task.WaitAll(stdout, stderr);
+      return ParseManagementResult(process.ExitCode, stdout.Result);
+    }
+  }
+  private static IDictionary<string, object> Invoke(string operation, string requestId = null) {
+    return RunUpdater(Path.Combine(ProductionUpdater(), UpdaterExe),
+      requestId == null ? operation : operation + " " + requestId);
+  }
+  internal static class ServerApi {
+    internal sealed class Answer { internal IDictionary<string, object> Data, Review; }
+    // Service actions go to the updater of this console's own installation, beside Management.
+    internal static Answer Execute(string operation) {
+      Dictionary<string, object> data = RunUpdater(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+        "..", "Updater", UpdaterExe), operation);
+      object review;
+      return new Answer {
+        Data = data, Review = data.TryGetValue("review", out review) ? review as IDictionary<string, object> : null
+      };
+    }
+    internal static IDictionary<string, object> Status() {
+      return Execute("status").Data;
+    }
+  }
+  private static string DataFolder() {
+    return Path.Combine(Environment.GetEnvironmentVariable("ProgramData") ??
+      Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "JALVILIA", "PraxisSMS");
+  }
+  private string WriteSnapshotRequest(IDictionary<string, object> request) {
+    // The updater reads the request from this file, named by the id passed on its command line.
+    string id = Guid.NewGuid().ToString("N"), folder = Path.Combine(DataFolder(), "Requests");
+    Directory.CreateDirectory(folder);
+    File.WriteAllText(Path.Combine(folder, id + ".json"), json.Serialize(request));
+    return id;
+  }
+  internal static Dictionary<string, object> RestoreReviewRequest(string operation, string reviewId,
+    long revision, string confirmation, bool previousServerOffline, bool providerResultsReviewed,
+    bool sourceReviewed, bool pendingJobsReviewed) {
+    return new Dictionary<string, object> {
+      { "operation", operation }, { "reviewId", reviewId }, { "revision", revision },
+      { "confirmation", confirmation }, { "previousServerOffline", previousServerOffline },
+      { "providerResultsReviewed", providerResultsReviewed }, { "sourceReviewed", sourceReviewed },
+      { "pendingJobsReviewed", pendingJobsReviewed }
+    };
+  }
+  private void AcceptReviewState(IDictionary<string, object> state) {
+    // An unanswered state query must not lift the reconciliation block.
+    if (state.ContainsKey("error")) throw new InvalidOperationException();
+    restoreReviewId = ValidRequest(Value(state, "reviewId")) ? Value(state, "reviewId") : null;
+    restoreReviewRevision = Convert.ToInt64(Value(state, "revision") ?? "0", CultureInfo.InvariantCulture);
+    reviewChannelsPaused = BoolValue(state, "channelsPaused");
+    reviewCanStart = BoolValue(state, "canStart");
+    restoreNeedsReconciliation = BoolValue(state, "reconciliationRequired");
+    if (reviewStatus == null) return;
+    string step = Value(state, "state");
+    reviewStatus.Text = step == "restored"
+      ? "Wiederhergestellt. Dienst gestoppt, Versand und Automatik pausiert. Prüfung starten, sobald der bisherige Server ausgeschaltet ist."
+      : step == "reviewing"
+      ? "Prüfbetrieb: Server läuft, Versand und Automatik bleiben pausiert. Prüfpunkte bestätigen und abschließen."
+      : step == "completed" ? "Prüfung abgeschlossen." : "Keine Wiederherstellung zu prüfen.";
   }
 }

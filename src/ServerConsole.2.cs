@@ -128,6 +128,52 @@ sealed partial class ServerConsole : Form {
         }
         return 0;
     }
+    const string ConsoleExe = "JALVILIA.Serververwaltung.exe";
+    const string UpdaterExe = "JALVILIA.Updater.exe";
+    static bool IsAdministrator() { return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator); }
+    /// <summary>
+    /// Full paths compared case-insensitively with a trailing separator ignored; a null path never
+    /// matches.
+    /// </summary>
+    static bool SamePath(string a, string b) {
+        if (a == null || b == null) return false;
+        char[] separators = { System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar };
+        return string.Equals(System.IO.Path.GetFullPath(a).TrimEnd(separators), System.IO.Path.GetFullPath(b).TrimEnd(separators), StringComparison.OrdinalIgnoreCase);
+    }
+    /// <summary>
+    /// The installation folder of an instance under ProgramFiles; the sandbox has one of its own.
+    /// </summary>
+    static string Installation(string instance) {
+        return System.IO.Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles") ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "JALVILIA", instance == "production" ? "PraxisSMS" : "PraxisSMS Sandbox");
+    }
+    static string ProductionManagement() { return System.IO.Path.Combine(Installation("production"), "Management"); }
+    static string ProductionUpdater() { return System.IO.Path.Combine(Installation("production"), "Updater"); }
+    static bool ProductionLayout2() { return System.IO.Directory.Exists(ProductionManagement()) && System.IO.File.Exists(System.IO.Path.Combine(ProductionUpdater(), UpdaterExe)); }
+    static string InstalledConsole(string instance) { return System.IO.Path.Combine(Installation(instance), "Management", ConsoleExe); }
+    /// <summary>
+    /// "status" only for the production status copy asked for read-only status, "copy" when a
+    /// user without administrator rights starts the installed production console, "reject" when
+    /// that user asked for --admin or the console is not the installed one, else "console".
+    /// </summary>
+    internal static string EntryMode(bool production, bool preview, bool adminFlag, bool administrator, bool installed, bool statusCopy, bool readOnlyStatus) {
+        if (readOnlyStatus) return production && statusCopy ? "status" : "reject";
+        if (preview || !production) return "console";
+        if (!installed) return "reject";
+        if (administrator) return "console";
+        return adminFlag ? "reject" : "copy";
+    }
+    static string StatusCopy() { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JALVILIA", "PraxisSMS", "Status", ConsoleExe); }
+    static bool IsStatusCopy(string path) { return SamePath(path, StatusCopy()); }
+    /// <summary>
+    /// Copies this console into the user's local application data and starts the copy read-only,
+    /// so the installed production console never runs without administrator rights.
+    /// </summary>
+    static void LaunchStatusCopy(bool tray) {
+        var copy = StatusCopy();
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(copy));
+        System.IO.File.Copy(System.Windows.Forms.Application.ExecutablePath, copy, true);
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(copy, "--production --readonly-status" + (tray ? " --tray" : "")) { UseShellExecute = false });
+    }
     /// <summary>
     /// An external close request is honoured only when idle, with nothing awaiting confirmation,
     /// and when the shutdown handle is already signalled. WaitOne(0) checks without blocking the UI
@@ -135,8 +181,8 @@ sealed partial class ServerConsole : Form {
     /// </summary>
     private void ExternalClose(object s, System.EventArgs e) { if (!busy && pending == null && shutdown.WaitOne(0)) { quitting = true; Close(); System.Windows.Forms.Application.ExitThread(); } }
     void BackupAction() { Ask("backup"); }
-    void UpdateAction() { Run("check-update"); }
-    void Status(object s, System.EventArgs e) { Run("status"); }
+    void UpdateAction() { RunAction("check-update"); }
+    void Status(object s, System.EventArgs e) { RunAction("status"); }
     void UpgradeAction(object s, System.EventArgs e) { Ask("update-now"); }
     void RestartAction(object s, System.EventArgs e) { Ask("restart"); }
     void OpenRecoveryAction(object s, System.EventArgs e) { OpenRecoveryWindow(); }
@@ -144,20 +190,20 @@ sealed partial class ServerConsole : Form {
     /// <summary>
     /// The pending operation is cleared before Run so a re-entrant confirm cannot start it twice.
     /// </summary>
-    void ConfirmPending() { var op = pending; pending = null; Run(op); }
+    void ConfirmPending() { var op = pending; pending = null; RunAction(op); }
     void CancelPending() { var old = pending; pending = null; SetBusy(false); feedback.Text = "Aktion abgebrochen."; if (old == "update-now" && moreAction != null) moreAction.Focus(); }
-    void RefreshStatus() { Run("status"); }
+    void RefreshStatus() { RunAction("status"); }
     void VaultChallenge() { RunVault("restore-vault-challenge"); }
     void VaultConfirm() { RunVault("restore-vault-confirm"); }
-    void SnapshotInspect() { RunOffline("snapshot-inspect"); }
-    void RecoveryCode() { RunOffline("recovery-code"); }
-    void SnapshotRestore() { RunOffline("snapshot-restore"); }
+    void SnapshotInspect() { StartOfflineAction("snapshot-inspect"); }
+    void RecoveryCode() { StartOfflineAction("recovery-code"); }
+    void SnapshotRestore() { StartOfflineAction("snapshot-restore"); }
     void MoveRequest() { RunMove("restore-move-request"); }
     void MoveAuthorize() { RunMove("restore-move-authorize"); }
     void MoveRedeem() { RunMove("restore-move-redeem"); }
-    void ReviewState() { RunReview("restore-review-state"); }
-    void ReviewStart() { RunReview("restore-review-start"); }
-    void ReviewComplete() { RunReview("restore-review-complete"); }
+    void ReviewState() { ExecuteReviewAsync("restore-review-state"); }
+    void ReviewStart() { ExecuteReviewAsync("restore-review-start"); }
+    void ReviewComplete() { ExecuteReviewAsync("restore-review-complete"); }
     void RestoreSourceChanged(object s, System.EventArgs e) { UpdateOfflineActions(); }
     void RestoreOptionChanged(object s, System.EventArgs e) { UpdateOfflineActions(); }
     void OfflineContentChanged(object s, System.EventArgs e) { FitOfflineContent(); }
@@ -195,7 +241,7 @@ sealed partial class ServerConsole : Form {
     void ShowMoreMenu(object s, System.Windows.Forms.LinkLabelLinkClickedEventArgs e) { moreMenu.Show(moreAction, new System.Drawing.Point(0, moreAction.Height)); }
     void Open(object s, System.EventArgs e) { Open(); }
     void Activate(object s, System.EventArgs e) { Open(); }
-    void StatusClick(object s, System.EventArgs e) { Run("status"); }
+    void StatusClick(object s, System.EventArgs e) { RunAction("status"); }
     void Quit(object s, System.EventArgs e) { if (busy) return; quitting = true; Close(); System.Windows.Forms.Application.ExitThread(); }
     void DoubleOpen(object s, System.EventArgs e) { Open(); }
     /// <summary>
@@ -203,10 +249,10 @@ sealed partial class ServerConsole : Form {
     /// only Quit or ExternalClose set quitting first.
     /// </summary>
     void HideOnClose(object s, System.Windows.Forms.FormClosingEventArgs e) { if (!quitting) { e.Cancel = true; if (recoveryWindow != null) recoveryWindow.Hide(); Hide(); } }
-    void Due(object s, System.EventArgs e) { if (!busy && pending == null) Run("status"); }
+    void Due(object s, System.EventArgs e) { if (!busy && pending == null) RunAction("status"); }
     void UpdatePoll(object s, System.EventArgs e) { PollUpdate(); }
     /// <summary>
-    /// vaultExpiresAt of 0 means no active session. Expiry is compared in epoch seconds and is
+    /// vaultExpiresAt of 0 means no active session. Expiry is compared in epoch milliseconds and is
     /// skipped while busy so an in-flight action is not invalidated underneath itself.
     /// </summary>
     void VaultExpired(object s, System.EventArgs e) { if (!busy && vaultExpiresAt != 0 && vaultExpiresAt <= EpochNow()) { InvalidateVault(); vaultStatus.Text = "Bestätigung abgelaufen. Praxis bei Bedarf erneut bestätigen."; UpdateOfflineActions(); } }
@@ -214,13 +260,13 @@ sealed partial class ServerConsole : Form {
     /// Read-only mode skips the update check. Otherwise status polling starts only when no update
     /// is pending, so polling does not race a running update.
     /// </summary>
-    void Loaded(object s, System.EventArgs e) { FitWorkingArea(); if (!preview) { if (readOnly) { Run("status"); timer.Start(); return; } ReadLatestUpdate(); if (!updatePending) { Run("status"); timer.Start(); } } }
+    void Loaded(object s, System.EventArgs e) { FitWorkingArea(); if (!preview) { if (readOnly) { RunAction("status"); timer.Start(); return; } ReadLatestUpdate(); if (!updatePending) { RunAction("status"); timer.Start(); } } }
     void WorkingArea(object s, System.EventArgs e) { if (Visible && !preview) PositionBottomRight(); }
     IDictionary<string, object> ReviewRead() { return Invoke("restore-review-state"); }
     IDictionary<string, object> ReviewGet() { return Invoke("restore-review-state"); }
     IDictionary<string,object> StatusGet() { return Invoke("status"); }
     async void RunMove(string operation) { await RunMoveAction(operation); }
-    async void RunVault(string operation) { await RunVaultAction(operation); }
+    async void RunVault(string operation) { await ExecuteSnapshotAsync(operation); }
     /// <summary>
     /// The order of steps is import file (except request), then confirmation, then export file
     /// (except redeem). Cancelling any file picker returns early, and the finally block still

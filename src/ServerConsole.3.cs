@@ -40,7 +40,7 @@ internal sealed partial class ServerConsole : Form {
             // all still paused; anything else is treated as unconfirmed.
             if(Value(response,"service")!="Running"||!BoolValue(response,"smsPaused")||!BoolValue(response,"rulesPaused")||!BoolValue(response,"invoiceAutomationPaused"))throw new InvalidOperationException();
             // The state is re-read from the server instead of trusting the step response.
-            AcceptReviewState(await Task.Run(ReviewState));
+            AcceptReviewState(await Task.Run(ReviewRead));
             feedback.Text=operation=="restore-review-start"?"Server läuft ausschließlich zur Prüfung. Versand und Automatik bleiben pausiert. Jetzt Daten und Quelle im PraxisSMS-Client prüfen.":"Prüfung abgeschlossen. SMS-Gruppen, Erinnerungen und Rechnungsautomatik bleiben deaktiviert; im Client gezielt einrichten.";
         }catch{reviewChannelsPaused=reviewCanStart=false;feedback.Text="Prüfergebnis unbestätigt. Keine automatische Wiederholung; Prüfstatus erneut laden.";}
         finally{SetBusy(false);if(!restoreNeedsReconciliation&&!updatePending)timer.Start();}
@@ -78,7 +78,7 @@ internal sealed partial class ServerConsole : Form {
                 // blocked and reauthorization is required.
                 if(Value(response,"state")!="restored"||Value(response,"service")!="Stopped"||!BoolValue(response,"paused")||!BoolValue(response,"activationBlocked")||!BoolValue(response,"requiresReauthorization"))throw new InvalidOperationException();
                 // No service is started or confirmed here, so senders remain paused/blocked until fresh authorization.
-                snapshotFingerprint=null;restoreConfirmation.Clear();restoreCode.Clear();recoveryDisplay.Clear();recoveryDisplay.Visible=false;AcceptReviewState(await Task.Run(ReviewState));feedback.Text="Server wiederhergestellt. Dienst bleibt gestoppt. Versand und Automatik pausiert; vor Aktivierung Zustellungen abgleichen und Freigaben erneut bestätigen.";
+                snapshotFingerprint=null;restoreConfirmation.Clear();restoreCode.Clear();recoveryDisplay.Clear();recoveryDisplay.Visible=false;AcceptReviewState(await Task.Run(ReviewRead));feedback.Text="Server wiederhergestellt. Dienst bleibt gestoppt. Versand und Automatik pausiert; vor Aktivierung Zustellungen abgleichen und Freigaben erneut bestätigen.";
             }
         }catch{InvalidateVault();feedback.Text=operation=="snapshot-restore"?"Ergebnis unbestätigt. Dienststatus prüfen und Wiederherstellungsjournal abgleichen; Dienst nicht eigenständig starten.":"Offline-Aktion nicht abgeschlossen.";}
         finally{SetBusy(false);}

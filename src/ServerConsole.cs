@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -299,4 +300,330 @@ internal sealed partial class ServerConsole : Form
     /// Delegates with readOnly set to false.
     /// </summary>
     private ServerConsole(string selectedMode, bool isPreview) : this(selectedMode, isPreview, false) { }
+
+    /// <summary>
+    /// Builds the main window, the tray icon and the timers and, where the installed updater offers
+    /// offline restore, the recovery window. Preview and read-only show no action that cannot run
+    /// there.
+    /// </summary>
+    internal ServerConsole(string selectedMode, bool isPreview, bool isReadOnly)
+    {
+        mode = selectedMode;
+        preview = isPreview;
+        readOnly = isReadOnly;
+        vaultGroups = new List<VaultGroup>();
+        Text = "PraxisSMS Serververwaltung";
+        Font = new Font("Segoe UI", 9F);
+        BackColor = Surface;
+        AutoScaleMode = AutoScaleMode.Dpi;
+        FormBorderStyle = FormBorderStyle.FixedSingle;
+        MaximizeBox = false;
+        ClientSize = new Size(460, 400);
+        StartPosition = FormStartPosition.Manual;
+        Icon = LoadBrandIcon();
+
+        TableLayoutPanel layout = Stack(this, new Padding(20));
+        // The window keeps its width and follows the height of its content.
+        layout.SizeChanged += delegate { ClientSize = new Size(ClientSize.Width, layout.Height); };
+        FlowLayoutPanel header = Row(layout);
+        header.Controls.Add(new PictureBox
+        {
+            Image = BrandMark(), SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(40, 40),
+            Margin = new Padding(0, 0, 12, 0)
+        });
+        Label title = TextLabel("PraxisSMS Server", Navy, 13F, true);
+        title.Margin = new Padding(0, 8, 0, 0);
+        header.Controls.Add(title);
+        layout.Controls.Add(TextLabel(readOnly ? "Produktion · nur Status" : mode == "production"
+            ? "Produktion" : "Sandbox", Muted, 9F));
+
+        SectionLabel(layout, "SERVERSTATUS");
+        statusCard = new StatusPanel { BackColor = Color.White };
+        layout.Controls.Add(statusCard);
+        TableLayoutPanel statusStack = Stack(statusCard, Padding.Empty);
+        service = TextLabel("Status wird geladen …", Navy, 12F, true);
+        database = TextLabel("", Muted, 9F);
+        invoiceProtection = TextLabel("", Muted, 9F);
+        version = TextLabel("", Muted, 9F);
+        statusStack.Controls.AddRange(new Control[] { service, database, invoiceProtection, version });
+
+        SectionLabel(layout, "SICHERUNG");
+        backupCard = new StatusPanel { BackColor = Color.White };
+        layout.Controls.Add(backupCard);
+        backup = TextLabel("", Muted, 9F);
+        Stack(backupCard, Padding.Empty).Controls.Add(backup);
+
+        actions = Row(layout);
+        actions.Margin = new Padding(0, 16, 0, 0);
+        actions.Visible = !preview;
+        statusAction = ActionButton("Status prüfen", RefreshStatus, 124, true);
+        backupAction = ActionButton("Jetzt sichern", BackupAction);
+        checkUpdatesAction = ActionButton("Updates prüfen", UpdateAction);
+        confirm = ActionButton("Bestätigen", ConfirmPending, 124, true);
+        cancel = ActionButton("Abbrechen", CancelPending);
+        actions.Controls.Add(statusAction);
+        if (!readOnly) actions.Controls.AddRange(new Control[] { backupAction, checkUpdatesAction });
+        actions.Controls.AddRange(new Control[] { confirm, cancel });
+
+        menuStatus = new ToolStripMenuItem("Status prüfen", null, Status);
+        updateNow = new ToolStripMenuItem("Jetzt aktualisieren", null, UpgradeAction);
+        menuRestart = new ToolStripMenuItem("Dienst neu starten", null, RestartAction);
+        menuRestore = new ToolStripMenuItem("Server wiederherstellen …", null, OpenRecoveryAction);
+        moreMenu = new ContextMenuStrip();
+        moreMenu.Items.AddRange(new ToolStripItem[] { menuStatus, updateNow, menuRestart, menuRestore });
+        moreMenu.Opening += MoreOpening;
+        if (!preview && !readOnly)
+        {
+            moreAction = new LinkLabel
+            {
+                Text = "Weitere Aktionen", AccessibleName = "Weitere Aktionen", AutoSize = true,
+                LinkColor = Navy, Margin = new Padding(0, 0, 0, 8)
+            };
+            moreAction.LinkClicked += ShowMoreMenu;
+            layout.Controls.Add(moreAction);
+        }
+        feedback = TextLabel("", Muted, 9F);
+        feedback.TextChanged += MirrorFeedback;
+        layout.Controls.Add(feedback);
+
+        ContextMenuStrip trayMenu = new ContextMenuStrip();
+        trayMenu.Items.Add("Öffnen", null, Open);
+        trayMenu.Items.Add("Status prüfen", null, StatusClick);
+        trayMenu.Items.Add("Beenden", null, Quit);
+        tray = new NotifyIcon
+        {
+            Icon = Icon, Text = "PraxisSMS Serververwaltung", ContextMenuStrip = trayMenu, Visible = !preview
+        };
+        tray.DoubleClick += DoubleOpen;
+        tray.BalloonTipClicked += Activate;
+        Disposed += delegate { tray.Dispose(); };
+
+        timer = new Timer { Interval = 30000 };
+        timer.Tick += Due;
+        updateTimer = new Timer { Interval = 2000 };
+        updateTimer.Tick += UpdatePoll;
+        vaultTimer = new Timer { Interval = 1000 };
+        vaultTimer.Tick += VaultExpired;
+        // The updater sets this event to close an idle console before it replaces the files.
+        shutdown = new EventWaitHandle(false, EventResetMode.ManualReset,
+            "Local\\JALVILIAServerConsole-" + mode + "-shutdown");
+        shutdownTimer = new Timer { Interval = 1000 };
+        shutdownTimer.Tick += ExternalClose;
+        if (!preview) shutdownTimer.Start();
+        FormClosing += HideOnClose;
+        Load += Loaded;
+        SizeChanged += WorkingArea;
+
+        ProbeOfflineCapability();
+        if (OfflineControlsAvailable())
+        {
+            recoveryWindow = new Form
+            {
+                Text = "Server wiederherstellen", Icon = Icon, Font = Font, BackColor = Surface,
+                AutoScaleMode = AutoScaleMode.Dpi, AutoScroll = true, ShowInTaskbar = false,
+                Size = new Size(500, 680), StartPosition = FormStartPosition.CenterScreen
+            };
+            recoveryWindow.FormClosing += RecoveryClosing;
+            recoveryWindow.Resize += OfflineContentChanged;
+            offlinePanel = Stack(recoveryWindow, new Padding(20));
+            offlinePanel.Controls.Add(TextLabel("Server wiederherstellen", Navy, 12F, true));
+            restoreIntroduction = TextLabel("", Muted, 9F);
+            offlinePanel.Controls.Add(restoreIntroduction);
+
+            SectionLabel(offlinePanel, "RECOVERYCODE");
+            recoveryDisplay = new TextBox
+            {
+                Dock = DockStyle.Top, ReadOnly = true, Visible = false, AccessibleName = "Recoverycode"
+            };
+            recoveryDisplay.TextChanged += MoveCodeChanged;
+            offlinePanel.Controls.Add(recoveryDisplay);
+            recoveryExport = ActionButton("Exportieren …", ExportRecoveryCode);
+            Row(offlinePanel).Controls.AddRange(new Control[]
+                { ActionButton("Recoverycode anzeigen", RecoveryCode, 180), recoveryExport });
+
+            SectionLabel(offlinePanel, "SERVERSICHERUNG");
+            restoreArchive = TextBox(offlinePanel, "Serversicherung (*.t2smsfull)", false);
+            restoreArchive.TextChanged += RestoreArchiveChanged;
+            Row(offlinePanel).Controls.Add(ActionButton("Sicherung auswählen …", ChooseSnapshot, 180));
+            emergencyPanel = Stack(offlinePanel, Padding.Empty);
+            restoreCode = TextBox(emergencyPanel, "Recoverycode, falls der lokale Schlüssel die Sicherung nicht öffnet", true);
+            restoreCode.TextChanged += RestoreConfirmationChanged;
+            restoreRelocate = ReviewCheck("Sicherung eines bisherigen Servers übernehmen (Serverumzug)");
+            restoreRelocate.CheckedChanged += RestoreModeChanged;
+            offlinePanel.Controls.Add(restoreRelocate);
+            snapshotInspect = ActionButton("Sicherung prüfen", SnapshotInspect);
+            Row(offlinePanel).Controls.Add(snapshotInspect);
+            restoreConfirmation = TextBox(offlinePanel, "Zum Wiederherstellen WIEDERHERSTELLEN eingeben", false);
+            restoreConfirmation.TextChanged += RestoreOptionChanged;
+            snapshotStage = ActionButton("Wiederherstellen", SnapshotRestore, 124, true);
+            Row(offlinePanel).Controls.Add(snapshotStage);
+
+            vaultPanel = Stack(offlinePanel, Padding.Empty);
+            SectionLabel(vaultPanel, "PRAXIS BESTÄTIGEN");
+            vaultStatus = TextLabel("Praxis bei Bedarf mit E-Mail-Codes bestätigen.", Muted, 9F);
+            vaultPanel.Controls.Add(vaultStatus);
+            vaultChallenge = ActionButton("E-Mail-Codes anfordern", VaultChallenge, 180);
+            Row(vaultPanel).Controls.Add(vaultChallenge);
+            vaultCodesPanel = Stack(vaultPanel, Padding.Empty);
+            vaultCodesPanel.Visible = false;
+            vaultConfirm = ActionButton("Codes bestätigen", VaultConfirm, 124, true);
+            Row(vaultPanel).Controls.Add(vaultConfirm);
+
+            movePanel = Stack(offlinePanel, Padding.Empty);
+            SectionLabel(movePanel, "SERVERUMZUG");
+            moveStatus = TextLabel("Auf dem neuen Server anfragen, auf dem bisherigen freigeben, auf dem neuen einlesen.", Muted, 9F);
+            moveStatus.TextChanged += MoveContentChanged;
+            movePanel.Controls.Add(moveStatus);
+            moveRequest = ActionButton("Umzug anfragen", MoveRequest);
+            moveAuthorize = ActionButton("Umzug freigeben", MoveAuthorize);
+            moveRedeem = ActionButton("Freigabe einlesen", MoveRedeem);
+            Row(movePanel).Controls.AddRange(new Control[] { moveRequest, moveAuthorize, moveRedeem });
+
+            reviewPanel = Stack(offlinePanel, Padding.Empty);
+            SectionLabel(reviewPanel, "PRÜFUNG NACH DER WIEDERHERSTELLUNG");
+            reviewStatus = TextLabel("", Muted, 9F);
+            reviewPanel.Controls.Add(reviewStatus);
+            reviewStart = ActionButton("Prüfung starten", ReviewStart);
+            Row(reviewPanel).Controls.AddRange(new Control[] { ActionButton("Prüfstatus laden", ReviewState), reviewStart });
+            previousServerOffline = ReviewCheck("Der bisherige Server ist ausgeschaltet und sendet nicht mehr.");
+            providerResultsReviewed = ReviewCheck("Zustellergebnisse des SMS-Anbieters sind abgeglichen.");
+            sourceReviewed = ReviewCheck("Herkunft und Stand der Sicherung sind geprüft.");
+            pendingJobsReviewed = ReviewCheck("Offene Aufträge und Erinnerungen sind geprüft.");
+            reviewPanel.Controls.AddRange(new Control[]
+                { previousServerOffline, providerResultsReviewed, sourceReviewed, pendingJobsReviewed });
+            previousServerOffline.CheckedChanged += RestoreOptionChanged;
+            providerResultsReviewed.CheckedChanged += RestoreOptionChanged;
+            sourceReviewed.CheckedChanged += RestoreSourceChanged;
+            pendingJobsReviewed.CheckedChanged += RestoreOptionChanged;
+            reviewConfirmation = TextBox(reviewPanel, "Zum Abschluss WIEDERHERSTELLUNG GEPRUEFT eingeben", false);
+            reviewConfirmation.TextChanged += RestoreOptionChanged;
+            reviewComplete = ActionButton("Prüfung abschließen", ReviewComplete, 160, true);
+            Row(reviewPanel).Controls.Add(reviewComplete);
+
+            recoveryFeedback = TextLabel("", Navy, 9F);
+            recoveryFeedback.Visible = false;
+            offlinePanel.Controls.Add(recoveryFeedback);
+        }
+        SetBusy(false);
+        PositionBottomRight();
+    }
+
+    private static FlowLayoutPanel Row(Control parent)
+    {
+        FlowLayoutPanel row = new FlowLayoutPanel
+        {
+            Dock = DockStyle.Top, AutoSize = true, WrapContents = true, Margin = new Padding(0)
+        };
+        parent.Controls.Add(row);
+        return row;
+    }
+
+    private static TextBox TextBox(Control parent, string label, bool secret)
+    {
+        parent.Controls.Add(TextLabel(label, Muted, 9F));
+        TextBox box = new TextBox
+        {
+            Dock = DockStyle.Top, AccessibleName = label, UseSystemPasswordChar = secret,
+            Margin = new Padding(0, 0, 0, 8)
+        };
+        parent.Controls.Add(box);
+        return box;
+    }
+
+    private void Render(IDictionary<string, object> status)
+    {
+        IDictionary<string, object> detail = status.ContainsKey("detail")
+            ? status["detail"] as IDictionary<string, object> : null;
+        bool running = Value(status, "service") == "Running" && BoolValue(status, "reachable");
+        service.Text = running ? "Dienst läuft" : Value(status, "service") == "Stopped"
+            ? "Dienst gestoppt" : "Dienst nicht erreichbar";
+        service.ForeColor = running ? Green : Warning;
+        statusCard.BackColor = running ? Color.White : ColorTranslator.FromHtml("#FFF7E8");
+        database.Text = BoolValue(detail, "database") ? "Datenbank verbunden" : "Datenbank nicht erreichbar";
+        database.ForeColor = BoolValue(detail, "database") ? Muted : Warning;
+        invoiceProtection.Visible = true;
+        invoiceProtection.Text = BoolValue(detail, "backupAvailable")
+            ? "Rechnungsdaten durch Sicherung geschützt" : "Keine Sicherung vorhanden · Rechnungsdaten ungeschützt";
+        invoiceProtection.ForeColor = BoolValue(detail, "backupAvailable") ? Muted : Warning;
+        version.Text = "Server " + (Value(status, "version") ?? "unbekannt");
+        DateTimeOffset at = DateTimeOffset.MinValue;
+        bool saved = Value(detail, "backupStatus") == "success" && DateTimeOffset.TryParse(
+            Value(detail, "backupAt"), CultureInfo.InvariantCulture, DateTimeStyles.None, out at);
+        backup.Text = saved ? "Letzte Sicherung: " + at.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss")
+            : Value(detail, "backupStatus") == "failed" ? "Letzte Sicherung fehlgeschlagen" : "Noch keine Sicherung";
+        backup.ForeColor = saved ? Green : Warning;
+        backupCard.BackColor = saved ? Mint : ColorTranslator.FromHtml("#FFF7E8");
+        tray.Text = "PraxisSMS · " + service.Text;
+    }
+
+    private void RenderDiagnostic(IDictionary<string, object> result)
+    {
+        service.Text = "Status nicht verfügbar";
+        service.ForeColor = database.ForeColor = Warning;
+        statusCard.BackColor = ColorTranslator.FromHtml("#FFF7E8");
+        feedback.Text = database.Text = DiagnosticText(Value(result, "reason"));
+        invoiceProtection.Visible = false;
+        version.Text = "Server unbekannt";
+        backup.Text = "Sicherungsstatus nicht verfügbar";
+        backup.ForeColor = Warning;
+    }
+
+    private static string DiagnosticText(string reason)
+    {
+        switch (reason)
+        {
+            case "updater-missing": return "Updater nicht gefunden. Installation prüfen.";
+            case "updater-output": return "Updater lieferte keine gültige Antwort.";
+            case "updater-exit": return "Updater mit Fehler beendet.";
+            case "service-stopped": return "Dienst ist gestoppt.";
+            case "no-update": return "Kein freigegebenes Update vorhanden.";
+            default: return "Aktion nicht abgeschlossen" + (string.IsNullOrEmpty(reason) ? "." : " (" + reason + ").");
+        }
+    }
+
+    private void ExportRecoveryCode()
+    {
+        using (SaveFileDialog dialog = new SaveFileDialog
+        {
+            Title = "Recoverycode exportieren", FileName = "PraxisSMS-Recoverycode.txt",
+            Filter = "Textdatei (*.txt)|*.txt", RestoreDirectory = true
+        })
+        {
+            if (!ValidRecoveryCode(recoveryDisplay.Text) || dialog.ShowDialog(this) != DialogResult.OK) return;
+            File.WriteAllText(dialog.FileName, recoveryDisplay.Text + Environment.NewLine);
+            feedback.Text = "Recoverycode exportiert. Datei geschützt aufbewahren.";
+        }
+    }
+
+    /// <summary>
+    /// The read-only console shows the status that the server publishes for every user.
+    /// </summary>
+    private void RefreshPublicStatus()
+    {
+        lastPublicStatus = null;
+        try
+        {
+            IDictionary<string, object> read = json.DeserializeObject(File.ReadAllText(
+                Path.Combine(DataFolder(), "public-status.json"))) as IDictionary<string, object>;
+            lastPublicStatus = new PublicStatus
+            {
+                ObservedAt = Convert.ToInt64(Value(read, "observedAt"), CultureInfo.InvariantCulture),
+                State = Value(read, "state"), Version = Value(read, "version")
+            };
+        }
+        catch
+        {
+            // A missing or unreadable status file is shown as unavailable below.
+        }
+        bool running = lastPublicStatus != null && lastPublicStatus.State == "Running";
+        service.Text = lastPublicStatus == null ? "Status nicht verfügbar" : running ? "Dienst läuft"
+            : lastPublicStatus.State == "Stopped" ? "Dienst gestoppt" : "Dienst nicht erreichbar";
+        service.ForeColor = running ? Green : Warning;
+        statusCard.BackColor = running ? Color.White : ColorTranslator.FromHtml("#FFF7E8");
+        database.Text = lastPublicStatus == null ? "Keine Statusmeldung des Servers" : "Gemeldet: " +
+            DateTimeOffset.FromUnixTimeMilliseconds(lastPublicStatus.ObservedAt).ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss");
+        version.Text = "Server " + (lastPublicStatus == null ? "unbekannt" : lastPublicStatus.Version);
+        backup.Text = "Sicherungen verwaltet ein Administrator.";
+        feedback.Text = "Nur Statusanzeige. Aktionen stehen Administratoren zur Verfügung.";
+    }
 }

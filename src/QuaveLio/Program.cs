@@ -106,4 +106,44 @@ internal sealed partial class ServerConsole : Form {
             }
             finally { SetBusy(false); }
         }
+        void BeginUpdateRequest() { updateRequest = Guid.NewGuid().ToString("N"); handoffAt = DateTime.UtcNow; lastUpdateState = null; lastUpdateText = null; }
+        void HandleUpdateResponse(IDictionary<string,object> result) {
+            if (result.ContainsKey("error")) { updateRequest = null; feedback.Text = DiagnosticText(Value(result,"reason")); return; }
+            // Anything but an accepted hand-off leaves the outcome open, as a failed call does.
+            if (!BoolValue(result,"accepted")) throw new InvalidOperationException();
+            updatePending = true; lastUpdateState = "running"; timer.Stop(); updateTimer.Start();
+            feedback.Text = Value(result,"message") ?? "Update wird installiert …";
+        }
+        void MarkUpdateUnknown() {
+            updatePending = true; lastUpdateState = "unknown"; updateTimer.Stop();
+            lastUpdateText = feedback.Text = "Updateergebnis unbekannt. Status prüfen; erst danach weitere Aktionen.";
+            tray.Text = "PraxisSMS · Updateergebnis unbekannt";
+        }
+        void ResolveUnknownUpdate(IDictionary<string,object> status, string claimedUpdate) {
+            // Only a full status settles it, and only for the request that was current when the
+            // status call began.
+            if (lastUpdateState != "unknown" || claimedUpdate != updateRequest || Value(status,"version") == null) return;
+            updatePending = false; lastUpdateState = null; updateRequest = null;
+            lastUpdateText = "Updateergebnis geklärt: Server läuft mit Version " + Value(status,"version") + ".";
+        }
+        /// <summary>
+        /// Reads the updater's latest-update record; a running update keeps the console waiting.
+        /// </summary>
+        IDictionary<string,object> ReadLatestUpdate() {
+            IDictionary<string,object> record;
+            try { record = json.DeserializeObject(System.IO.File.ReadAllText(System.IO.Path.Combine(DataFolder(), "latest-update.json"))) as IDictionary<string,object>; }
+            catch { return null; }
+            if (Value(record,"state") == "running") { updatePending = true; lastUpdateState = "running"; feedback.Text = "Update läuft …"; updateTimer.Start(); SetBusy(busy); }
+            return record;
+        }
+        void PollUpdate() {
+            var record = ReadLatestUpdate();
+            var state = Value(record,"state");
+            // A record started before this console's hand-off belongs to an earlier update.
+            if (state == null || state == "running" || updateRequest != null &&
+                Convert.ToInt64(Value(record,"startedAt") ?? "0") < new DateTimeOffset(handoffAt).ToUnixTimeMilliseconds()) return;
+            updateTimer.Stop(); updatePending = false; lastUpdateState = state; lastUpdateText = Value(record,"message");
+            if (notifiedUpdate != updateRequest) { notifiedUpdate = updateRequest; tray.ShowBalloonTip(5000, "PraxisSMS", lastUpdateText ?? state, ToolTipIcon.Info); }
+            updateRequest = null; SetBusy(false); RunAction("status"); timer.Start();
+        }
 }
