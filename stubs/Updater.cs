@@ -36,6 +36,7 @@ static class Updater {
             Save();
         } catch (Exception failure) {
             // A malformed request or state file is refused like any other bad input.
+            if (!(failure is Refused)) Console.Error.WriteLine(failure);
             answer = new Dictionary<string, object> { { "error", true }, { "reason", failure is Refused ? failure.Message : "request-invalid" } };
         }
         Console.WriteLine(Json.Serialize(answer));
@@ -139,16 +140,16 @@ static class Updater {
         if (!request.ContainsKey("vaultSessionId")) return new List<string> { LocalKey() };
         Dictionary<string, object> session = Session((string)request["vaultSessionId"]);
         if (session == null || !true.Equals(Get(session, "verified"))) throw new Refused("session-invalid");
-        return ((ArrayList)session["keys"]).Cast<string>().ToList();
+        return ((IList)session["keys"]).Cast<string>().ToList();
     }
 
     static Dictionary<string, object> Inspect(Dictionary<string, object> request) {
         string archive = (string)request["archivePath"];
         if (!File.Exists(archive)) throw new Refused("archive-missing");
         string key;
-        Dictionary<string, object> content = Load(Open(Load(archive), Keys(request), out key));
+        Dictionary<string, object> content = Parse(Open(Load(archive), Keys(request), out key));
         return new Dictionary<string, object> {
-            { "fingerprint", Fingerprint(archive) }, { "records", ((ArrayList)content["records"]).Count }
+            { "fingerprint", Fingerprint(archive) }, { "records", ((IList)content["records"]).Count }
         };
     }
 
@@ -202,7 +203,7 @@ static class Updater {
         Dictionary<string, object> codes = new Dictionary<string, object>();
         ArrayList groups = new ArrayList();
         Directory.CreateDirectory(Folder("Outbox"));
-        foreach (Dictionary<string, object> group in (ArrayList)state["groups"]) {
+        foreach (Dictionary<string, object> group in (IList)state["groups"]) {
             string code = (BitConverter.ToUInt32(Random(4), 0) % 1000000).ToString("D6", CultureInfo.InvariantCulture);
             codes[(string)group["key"]] = code;
             groups.Add(new Dictionary<string, object> { { "key", group["key"] }, { "label", group["label"] } });
@@ -218,7 +219,7 @@ static class Updater {
         Dictionary<string, object> session = Session(id);
         if (session == null || !session.ContainsKey("codes")) throw new Refused("session-invalid");
         Dictionary<string, object> codes = (Dictionary<string, object>)session["codes"];
-        ArrayList given = (Get(request, "codes") as ArrayList) ?? new ArrayList();
+        IList given = (Get(request, "codes") as IList) ?? new ArrayList();
         if (given.Count != codes.Count || !given.Cast<Dictionary<string, object>>()
             .All(entry => codes.TryGetValue((string)Get(entry, "key"), out object code) && code.Equals(Get(entry, "code")))) {
             // A wrong code ends the challenge: new codes must be requested.
@@ -262,7 +263,7 @@ static class Updater {
         Dictionary<string, object> move = approval == null ? null : Get(Moves(), (string)Get(approval, "requestId") ?? "") as Dictionary<string, object>;
         if (move == null || Convert.ToInt64(move["expiresAt"]) <= Now()) throw new Refused("move-invalid");
         string key;
-        Dictionary<string, object> content = Load(Open(approval["sealed"] as Dictionary<string, object>, new List<string> { (string)move["secret"] }, out key));
+        Dictionary<string, object> content = Parse(Open(approval["sealed"] as Dictionary<string, object>, new List<string> { (string)move["secret"] }, out key));
         long expires = Convert.ToInt64(content["expiresAt"]);
         if ((string)content["requestId"] != (string)approval["requestId"] || expires <= Now()) throw new Refused("move-invalid");
         Moves().Remove((string)approval["requestId"]);
@@ -320,7 +321,8 @@ static class Updater {
     }
 
     static ArrayList Escrowed() {
-        if (!(Get(state, "escrow") is ArrayList escrow)) state["escrow"] = escrow = new ArrayList();
+        // Arrays come back from server.json as object[]; the escrow is kept as a list that grows.
+        if (!(Get(state, "escrow") is ArrayList escrow)) state["escrow"] = escrow = new ArrayList((Get(state, "escrow") as IList) ?? new object[0]);
         return escrow;
     }
 
@@ -355,8 +357,13 @@ static class Updater {
     }
 
     static Dictionary<string, object> Load(string path) {
-        try { return Json.DeserializeObject(File.ReadAllText(path)) as Dictionary<string, object>; }
-        catch (Exception) { return null; }
+        try { return Parse(File.ReadAllText(path)); }
+        catch (IOException) { return null; }
+    }
+
+    static Dictionary<string, object> Parse(string text) {
+        try { return Json.DeserializeObject(text) as Dictionary<string, object>; }
+        catch (ArgumentException) { return null; }
     }
 
     static void Write(string name, Dictionary<string, object> content) { File.WriteAllText(Path.Combine(data, name), Json.Serialize(content)); }
