@@ -26,12 +26,26 @@ public class RecoveryTests {
     internal static void Type(Control window, string field, string text) { Driver.Find<TextBox>(window, field).Text = text; }
 
     [Fact]
-    public void TheRecoveryCodeIsShown() {
+    public void TheRecoveryCodeIsShownAndExported() {
         using (ServerConsole console = Driver.Start()) {
             Form window = Recovery(console);
             Driver.Click(console, window, "Recoverycode anzeigen");
             Assert.Equal(File.ReadAllText(Path.Combine(Driver.Data, "key.hex")), Driver.Text(console, "recoveryDisplay"));
-            Assert.True(Driver.Find<Button>(window, "Exportieren …").Enabled);
+            // The save dialog runs modally: a timer on this thread fills its file name and saves.
+            string export = Path.Combine(Driver.Data, "Recoverycode.txt");
+            Timer dialog = new Timer { Interval = 200 };
+            dialog.Tick += delegate {
+                foreach (Form form in Application.OpenForms) if (form.Text == "Recoverycode exportieren") {
+                    dialog.Stop();
+                    Driver.Find<ComboBox>(form, "PraxisSMS-Recoverycode.txt").Text = export;
+                    Driver.Find<Button>(form, "Save").PerformClick();
+                    return;
+                }
+            };
+            dialog.Start();
+            Driver.Click(console, window, "Exportieren …");
+            Assert.Equal(Driver.Text(console, "recoveryDisplay"), File.ReadAllText(export).Trim());
+            Assert.Equal("Recoverycode exportiert. Datei geschützt aufbewahren.", Driver.Text(console, "feedback"));
         }
     }
 
