@@ -396,7 +396,6 @@ internal sealed partial class ServerConsole : Form
         };
         tray.DoubleClick += DoubleOpen;
         tray.BalloonTipClicked += Activate;
-        Disposed += delegate { tray.Dispose(); };
 
         timer = new Timer { Interval = 30000 };
         timer.Tick += Due;
@@ -410,6 +409,13 @@ internal sealed partial class ServerConsole : Form
         shutdownTimer = new Timer { Interval = 1000 };
         shutdownTimer.Tick += ExternalClose;
         if (!preview) shutdownTimer.Start();
+        // A disposed console neither polls nor keeps its tray icon and shutdown event.
+        Disposed += delegate
+        {
+            foreach (Timer poll in new[] { timer, updateTimer, vaultTimer, shutdownTimer }) poll.Dispose();
+            tray.Dispose();
+            shutdown.Dispose();
+        };
         FormClosing += HideOnClose;
         Load += Loaded;
         SizeChanged += WorkingArea;
