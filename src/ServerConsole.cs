@@ -629,6 +629,7 @@ internal sealed partial class ServerConsole : Form
         database.Text = lastPublicStatus == null ? "Keine Statusmeldung des Servers" : "Gemeldet: " +
             DateTimeOffset.FromUnixTimeMilliseconds(lastPublicStatus.ObservedAt).ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss");
         version.Text = "Server " + (lastPublicStatus == null ? "unbekannt" : lastPublicStatus.Version);
+        invoiceProtection.Visible = false;
         backup.Text = "Sicherungen verwaltet ein Administrator.";
         feedback.Text = "Nur Statusanzeige. Aktionen stehen Administratoren zur Verfügung.";
     }
