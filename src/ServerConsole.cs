@@ -448,18 +448,18 @@ internal sealed partial class ServerConsole : Form
                 { ActionButton("Recoverycode anzeigen", RecoveryCode, 180), recoveryExport });
 
             SectionLabel(offlinePanel, "SERVERSICHERUNG");
-            restoreArchive = TextBox(offlinePanel, "Serversicherung (*.t2smsfull)", false);
+            restoreArchive = LabeledTextBox(offlinePanel, "Serversicherung (*.t2smsfull)", false);
             restoreArchive.TextChanged += RestoreArchiveChanged;
             Row(offlinePanel).Controls.Add(ActionButton("Sicherung auswählen …", ChooseSnapshot, 180));
             emergencyPanel = Stack(offlinePanel, Padding.Empty);
-            restoreCode = TextBox(emergencyPanel, "Recoverycode, falls der lokale Schlüssel die Sicherung nicht öffnet", true);
+            restoreCode = LabeledTextBox(emergencyPanel, "Recoverycode, falls der lokale Schlüssel die Sicherung nicht öffnet", true);
             restoreCode.TextChanged += RestoreConfirmationChanged;
             restoreRelocate = ReviewCheck("Sicherung eines bisherigen Servers übernehmen (Serverumzug)");
             restoreRelocate.CheckedChanged += RestoreModeChanged;
             offlinePanel.Controls.Add(restoreRelocate);
             snapshotInspect = ActionButton("Sicherung prüfen", SnapshotInspect);
             Row(offlinePanel).Controls.Add(snapshotInspect);
-            restoreConfirmation = TextBox(offlinePanel, "Zum Wiederherstellen WIEDERHERSTELLEN eingeben", false);
+            restoreConfirmation = LabeledTextBox(offlinePanel, "Zum Wiederherstellen WIEDERHERSTELLEN eingeben", false);
             restoreConfirmation.TextChanged += RestoreOptionChanged;
             snapshotStage = ActionButton("Wiederherstellen", SnapshotRestore, 124, true);
             Row(offlinePanel).Controls.Add(snapshotStage);
@@ -501,7 +501,7 @@ internal sealed partial class ServerConsole : Form
             providerResultsReviewed.CheckedChanged += RestoreOptionChanged;
             sourceReviewed.CheckedChanged += RestoreSourceChanged;
             pendingJobsReviewed.CheckedChanged += RestoreOptionChanged;
-            reviewConfirmation = TextBox(reviewPanel, "Zum Abschluss WIEDERHERSTELLUNG GEPRUEFT eingeben", false);
+            reviewConfirmation = LabeledTextBox(reviewPanel, "Zum Abschluss WIEDERHERSTELLUNG GEPRUEFT eingeben", false);
             reviewConfirmation.TextChanged += RestoreOptionChanged;
             reviewComplete = ActionButton("Prüfung abschließen", ReviewComplete, 160, true);
             Row(reviewPanel).Controls.Add(reviewComplete);
@@ -524,7 +524,7 @@ internal sealed partial class ServerConsole : Form
         return row;
     }
 
-    private static TextBox TextBox(Control parent, string label, bool secret)
+    private static TextBox LabeledTextBox(Control parent, string label, bool secret)
     {
         parent.Controls.Add(TextLabel(label, Muted, 9F));
         TextBox box = new TextBox
