@@ -585,7 +585,7 @@ internal sealed partial class ServerConsole : Form {
     long revision, string confirmation, bool previousServerOffline, bool providerResultsReviewed,
     bool sourceReviewed, bool pendingJobsReviewed) {
     return new Dictionary<string, object> {
-      { "operation", operation }, { "reviewId", reviewId }, { "revision", revision },
+      { "reviewId", reviewId }, { "revision", revision },
       { "confirmation", confirmation }, { "previousServerOffline", previousServerOffline },
       { "providerResultsReviewed", providerResultsReviewed }, { "sourceReviewed", sourceReviewed },
       { "pendingJobsReviewed", pendingJobsReviewed }
