@@ -134,10 +134,13 @@ static class Updater {
     }
 
     // The archive is opened with the recovery code, the keys of a verified vault or move session,
-    // or else the local key.
+    // or else the local key; in practice recovery mode the server finds the key among all it has held.
     static List<string> Keys(Dictionary<string, object> request) {
         if (request.ContainsKey("recoveryCode")) return new List<string> { (string)request["recoveryCode"] };
-        if (!request.ContainsKey("vaultSessionId")) return new List<string> { LocalKey() };
+        if (!request.ContainsKey("vaultSessionId")) {
+            string local = LocalKey();
+            return true.Equals(Get(state, "practiceRecovery")) ? Escrowed().Cast<string>().ToList() : new List<string> { local };
+        }
         Dictionary<string, object> session = Session((string)request["vaultSessionId"]);
         if (session == null || !true.Equals(Get(session, "verified"))) throw new Refused("session-invalid");
         return ((IList)session["keys"]).Cast<string>().ToList();

@@ -19,9 +19,9 @@ static class Driver {
     internal static readonly string Updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "Updater", "JALVILIA.Updater.exe");
     internal static string Data;
 
-    internal static ServerConsole Start(string mode = "production", bool readOnly = false, bool show = true) {
+    internal static ServerConsole Start(string mode = "production", bool readOnly = false, bool show = true, bool keepData = false) {
         Environment.SetEnvironmentVariable("ProgramFiles", Installation);
-        string root = Path.Combine(Path.GetTempPath(), "console-test-" + Guid.NewGuid().ToString("N"));
+        string root = keepData ? Environment.GetEnvironmentVariable("ProgramData") : Path.Combine(Path.GetTempPath(), "console-test-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("ProgramData", root);
         Data = Path.Combine(root, "JALVILIA", "PraxisSMS");
         Directory.CreateDirectory(Data);

@@ -83,6 +83,29 @@ public class RecoveryTests {
     }
 
     [Fact]
+    public void PracticeRecoveryFindsTheKeyOfAnOlderBackupWithoutACode() {
+        string chosen;
+        using (ServerConsole console = Driver.Start()) {
+            chosen = Backup(console);
+            File.WriteAllText(Path.Combine(Driver.Data, "key.hex"), new string('b', 64));
+            Form window = Recovery(console);
+            Type(window, "Serversicherung (*.t2smsfull)", chosen);
+            Driver.Click(console, window, "Sicherung prüfen");
+            Assert.Equal("Offline-Aktion nicht abgeschlossen.", Driver.Text(console, "feedback"));
+        }
+        Driver.Set("practiceRecovery", true);
+        using (ServerConsole console = Driver.Start(keepData: true)) {
+            Form window = Recovery(console);
+            Type(window, "Serversicherung (*.t2smsfull)", chosen);
+            Driver.Click(console, window, "Sicherung prüfen");
+            Assert.StartsWith("Sicherung geprüft (2 Einträge).", Driver.Text(console, "feedback"));
+            Type(window, "Zum Wiederherstellen WIEDERHERSTELLEN eingeben", "WIEDERHERSTELLEN");
+            Driver.Click(console, window, "Wiederherstellen");
+            Assert.StartsWith("Server wiederhergestellt.", Driver.Text(console, "feedback"));
+        }
+    }
+
+    [Fact]
     public void SnapshotRequestsCarryOnlyWhatTheirStepAllows() {
         string archive = "C:\\Sicherung.t2smsfull", code = new string('A', 64), session = Guid.NewGuid().ToString("N");
         Assert.Throws<InvalidOperationException>(() => ServerConsole.SnapshotRequest("snapshot-delete", archive, null, null, null));
