@@ -214,19 +214,19 @@ sealed partial class ServerConsole : Form {
     void RestoreArchiveChanged(object s, System.EventArgs e) { InvalidateVault(); snapshotFingerprint = null; restoreConfirmation.Clear(); UpdateOfflineActions(); }
     void RestoreModeChanged(object s, System.EventArgs e) { snapshotFingerprint = null; restoreConfirmation.Clear(); UpdateOfflineActions(); }
     /// <summary>
-    /// Editing the confirmation also drops the vault session and fingerprint, and the confirmation
+    /// Editing the recovery code also drops the vault session and fingerprint, and the confirmation
     /// box is cleared along with them.
     /// </summary>
     void RestoreConfirmationChanged(object s, System.EventArgs e) { InvalidateVault(); snapshotFingerprint = null; restoreConfirmation.Clear(); UpdateOfflineActions(); }
     void MoveCodeChanged(object s, System.EventArgs e) { UpdateOfflineActions(); }
     void MoveContentChanged(object s, System.EventArgs e) { FitOfflineContent(); }
     /// <summary>
-    /// Closing the recovery window only hides it unless the app is quitting. While an action runs
-    /// or awaits confirmation, closing is ignored entirely, so its state is not cleared
-    /// mid-operation.
+    /// Closing the recovery window only hides it unless the app is quitting or Windows is ending the
+    /// session. While an action runs or awaits confirmation, closing is ignored entirely, so its
+    /// state is not cleared mid-operation.
     /// </summary>
     void RecoveryClosing(object s, FormClosingEventArgs e) {
-        if (quitting) return;
+        if (quitting || e.CloseReason == CloseReason.WindowsShutDown) return;
         e.Cancel = true;
         if (busy || pending != null) return;
         // Codes, confirmation and vault session are wiped on hide so a reopened window starts
@@ -246,9 +246,9 @@ sealed partial class ServerConsole : Form {
     void DoubleOpen(object s, System.EventArgs e) { Open(); }
     /// <summary>
     /// The main window's close button hides it to the tray, and the recovery window goes with it;
-    /// only Quit or ExternalClose set quitting first.
+    /// only Quit or ExternalClose set quitting first, and the end of the Windows session closes it.
     /// </summary>
-    void HideOnClose(object s, System.Windows.Forms.FormClosingEventArgs e) { if (!quitting) { e.Cancel = true; if (recoveryWindow != null) recoveryWindow.Hide(); Hide(); } }
+    void HideOnClose(object s, System.Windows.Forms.FormClosingEventArgs e) { if (!quitting && e.CloseReason != CloseReason.WindowsShutDown) { e.Cancel = true; if (recoveryWindow != null) recoveryWindow.Hide(); Hide(); } }
     void Due(object s, System.EventArgs e) { if (!busy && pending == null) RunAction("status"); }
     void UpdatePoll(object s, System.EventArgs e) { PollUpdate(); }
     /// <summary>

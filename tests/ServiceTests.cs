@@ -34,6 +34,17 @@ public class ServiceTests {
     }
 
     [Fact]
+    public void EndingTheWindowsSessionIsNotHeldUpByEitherWindow() {
+        using (ServerConsole console = Driver.Start()) {
+            foreach (Form window in new[] { console, Driver.Get<Form>(console, "recoveryWindow") }) {
+                FormClosingEventArgs end = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+                typeof(Form).GetMethod("OnFormClosing", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(window, new object[] { end });
+                Assert.False(end.Cancel);
+            }
+        }
+    }
+
+    [Fact]
     public void TheShutdownEventClosesAnIdleConsole() {
         using (ServerConsole console = Driver.Start())
         using (EventWaitHandle shutdown = new EventWaitHandle(false, EventResetMode.ManualReset, "Local\\JALVILIAServerConsole-production-shutdown")) {
