@@ -148,7 +148,7 @@ sealed partial class ServerConsole : Form {
     }
     static string ProductionManagement() { return System.IO.Path.Combine(Installation("production"), "Management"); }
     static string ProductionUpdater() { return System.IO.Path.Combine(Installation("production"), "Updater"); }
-    static bool ProductionLayout2() { return System.IO.Directory.Exists(ProductionManagement()) && System.IO.File.Exists(System.IO.Path.Combine(ProductionUpdater(), UpdaterExe)); }
+    static bool ProductionLayout() { return System.IO.Directory.Exists(ProductionManagement()) && System.IO.File.Exists(System.IO.Path.Combine(ProductionUpdater(), UpdaterExe)); }
     static string InstalledConsole(string instance) { return System.IO.Path.Combine(Installation(instance), "Management", ConsoleExe); }
     /// <summary>
     /// "status" only for the production status copy asked for read-only status, "copy" when a
@@ -201,9 +201,9 @@ sealed partial class ServerConsole : Form {
     void MoveRequest() { RunMove("restore-move-request"); }
     void MoveAuthorize() { RunMove("restore-move-authorize"); }
     void MoveRedeem() { RunMove("restore-move-redeem"); }
-    void ReviewState() { ExecuteReviewAsync("restore-review-state"); }
-    void ReviewStart() { ExecuteReviewAsync("restore-review-start"); }
-    void ReviewComplete() { ExecuteReviewAsync("restore-review-complete"); }
+    void ReviewState() { RunReview("restore-review-state"); }
+    void ReviewStart() { RunReview("restore-review-start"); }
+    void ReviewComplete() { RunReview("restore-review-complete"); }
     void RestoreSourceChanged(object s, System.EventArgs e) { UpdateOfflineActions(); }
     void RestoreOptionChanged(object s, System.EventArgs e) { UpdateOfflineActions(); }
     void OfflineContentChanged(object s, System.EventArgs e) { FitOfflineContent(); }
@@ -217,8 +217,8 @@ sealed partial class ServerConsole : Form {
     /// Editing the recovery code also drops the vault session and fingerprint, and the confirmation
     /// box is cleared along with them.
     /// </summary>
-    void RestoreConfirmationChanged(object s, System.EventArgs e) { InvalidateVault(); snapshotFingerprint = null; restoreConfirmation.Clear(); UpdateOfflineActions(); }
-    void MoveCodeChanged(object s, System.EventArgs e) { UpdateOfflineActions(); }
+    void RestoreCodeChanged(object s, System.EventArgs e) { InvalidateVault(); snapshotFingerprint = null; restoreConfirmation.Clear(); UpdateOfflineActions(); }
+    void RecoveryDisplayChanged(object s, System.EventArgs e) { UpdateOfflineActions(); }
     void MoveContentChanged(object s, System.EventArgs e) { FitOfflineContent(); }
     /// <summary>
     /// Closing the recovery window only hides it unless the app is quitting or Windows is ending the
@@ -263,10 +263,9 @@ sealed partial class ServerConsole : Form {
     void Loaded(object s, System.EventArgs e) { FitWorkingArea(); if (!preview) { if (readOnly) { RunAction("status"); timer.Start(); return; } ReadLatestUpdate(); if (!updatePending) { RunAction("status"); timer.Start(); } } }
     void WorkingArea(object s, System.EventArgs e) { if (Visible && !preview) PositionBottomRight(); }
     IDictionary<string, object> ReviewRead() { return Invoke("restore-review-state"); }
-    IDictionary<string, object> ReviewGet() { return Invoke("restore-review-state"); }
     IDictionary<string,object> StatusGet() { return Invoke("status"); }
     async void RunMove(string operation) { await RunMoveAction(operation); }
-    async void RunVault(string operation) { await ExecuteSnapshotAsync(operation); }
+    async void RunVault(string operation) { await RunVaultAction(operation); }
     /// <summary>
     /// The order of steps is import file (except request), then confirmation, then export file
     /// (except redeem). Cancelling any file picker returns early, and the finally block still
@@ -301,12 +300,12 @@ sealed partial class ServerConsole : Form {
                 string id;
                 // The request is cleared in finally even if writing fails, so its contents do not
                 // outlive the write.
-                try { id = WriteSnapshotRequest(request); }
+                try { id = WriteRequest(request); }
                 finally { request.Clear(); }
                 // The server call runs on the thread pool; the await resumes on the UI thread, so
                 // the controls below can be updated directly.
                 var response = await System.Threading.Tasks.Task.Run<IDictionary<string, object>>(() => Invoke(operation, id));
-                // The snapshot id is passed as the expected session only for redeem, whose expiry
+                // The request id is passed as the expected session only for redeem, whose expiry
                 // then becomes the vault session lifetime.
                 var expiresAt = ParseMoveResponse(operation, response, operation == "restore-move-redeem" ? id : null, EpochNow());
                 if (operation == "restore-move-redeem") {

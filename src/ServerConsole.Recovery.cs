@@ -119,7 +119,7 @@ internal sealed partial class ServerConsole : Form {
     // mode, not read-only, not preview, running as administrator, and this console running from
     // the production management folder.
     if (mode != "production" || readOnly || preview || !IsAdministrator() ||
-      !ProductionLayout2() || !SamePath(AppDomain.CurrentDomain.BaseDirectory, ProductionManagement()))
+      !ProductionLayout() || !SamePath(AppDomain.CurrentDomain.BaseDirectory, ProductionManagement()))
       return;
     var result = Invoke("--version");
     // offlineRestoreAvailable goes through BoolValue. The other three flags use StrictTrue,
@@ -574,7 +574,7 @@ internal sealed partial class ServerConsole : Form {
     return Path.Combine(Environment.GetEnvironmentVariable("ProgramData") ??
       Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "JALVILIA", "PraxisSMS");
   }
-  private string WriteSnapshotRequest(IDictionary<string, object> request) {
+  private string WriteRequest(IDictionary<string, object> request) {
     // The updater reads the request from this file, named by the id passed on its command line.
     string id = Guid.NewGuid().ToString("N"), folder = Path.Combine(DataFolder(), "Requests");
     Directory.CreateDirectory(folder);

@@ -27,7 +27,7 @@ internal sealed partial class ServerConsole : Form {
                 IDictionary<string,object> review = null;
                 // A null response leaves result null; the later ContainsKey call then throws and
                 // the catch block shows the unavailable state.
-                result = await Task.Run(() => { var nested = ServerApi.Execute(operation); review = nested==null ? null : nested.Review; return nested==null ? null : nested.Data; });
+                result = await Task.Run(() => { var answer = ServerApi.Execute(operation); review = answer==null ? null : answer.Review; return answer==null ? null : answer.Data; });
                 if (review!=null) AcceptReviewState(review);
                 if (operation=="update-now") { HandleUpdateResponse(result); return; }
                 if (result.ContainsKey("error") && operation=="status") { RenderDiagnostic(result); return; }

@@ -441,7 +441,7 @@ internal sealed partial class ServerConsole : Form
             {
                 Dock = DockStyle.Top, ReadOnly = true, Visible = false, AccessibleName = "Recoverycode"
             };
-            recoveryDisplay.TextChanged += MoveCodeChanged;
+            recoveryDisplay.TextChanged += RecoveryDisplayChanged;
             offlinePanel.Controls.Add(recoveryDisplay);
             recoveryExport = ActionButton("Exportieren …", ExportRecoveryCode);
             Row(offlinePanel).Controls.AddRange(new Control[]
@@ -453,7 +453,7 @@ internal sealed partial class ServerConsole : Form
             Row(offlinePanel).Controls.Add(ActionButton("Sicherung auswählen …", ChooseSnapshot, 180));
             emergencyPanel = Stack(offlinePanel, Padding.Empty);
             restoreCode = LabeledTextBox(emergencyPanel, "Recoverycode, falls der lokale Schlüssel die Sicherung nicht öffnet", true);
-            restoreCode.TextChanged += RestoreConfirmationChanged;
+            restoreCode.TextChanged += RestoreCodeChanged;
             restoreRelocate = ReviewCheck("Sicherung eines bisherigen Servers übernehmen (Serverumzug)");
             restoreRelocate.CheckedChanged += RestoreModeChanged;
             offlinePanel.Controls.Add(restoreRelocate);
