@@ -188,7 +188,7 @@ sealed partial class ServerConsole : Form {
     void OpenRecoveryAction(object s, System.EventArgs e) { OpenRecoveryWindow(); }
     void MoreOpening(object s, System.ComponentModel.CancelEventArgs e) { UpdateMenuActions(); }
     /// <summary>
-    /// The pending operation is cleared before Run so a re-entrant confirm cannot start it twice.
+    /// The pending operation is cleared before RunAction so a re-entrant confirm cannot start it twice.
     /// </summary>
     void ConfirmPending() { var op = pending; pending = null; RunAction(op); }
     void CancelPending() { var old = pending; pending = null; SetBusy(false); feedback.Text = "Aktion abgebrochen."; if (old == "update-now" && moreAction != null) moreAction.Focus(); }
